@@ -66,12 +66,11 @@ public class GeneradorTests
     [Fact]
     public void TimbreConImagen_GifSeLeeYJpegEsJpeg()
     {
-        TED gif = Generador.GenerarTimbre("11111111-1", TipoDocumento.FacturaElectronica, DateTime.Today, 7, "22222222-2", Nombre, 1000, Item, Caf,
-            TipoPdf417.Grafico, 18, 5, false, FormatoPdf417.Gif, Path.GetTempPath());
+        Func<FormatoPdf417, TED> grafico = formato => Generador.GenerarTimbre("11111111-1", TipoDocumento.FacturaElectronica, DateTime.Today, 7,
+            "22222222-2", Nombre, 1000, Item, Caf, TipoPdf417.Grafico, 18, 5, false, formato, Path.GetTempPath());
+        TED gif = grafico(FormatoPdf417.Gif);
         Assert.Equal(gif.Valor, Leer(gif.CodigoComoBytes()));
-
-        TED jpeg = Generador.GenerarTimbre("11111111-1", TipoDocumento.FacturaElectronica, DateTime.Today, 7, "22222222-2", Nombre, 1000, Item, Caf,
-            TipoPdf417.Grafico, 18, 5, false, FormatoPdf417.Jpeg, Path.GetTempPath());
+        TED jpeg = grafico(FormatoPdf417.Jpeg);
         Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, jpeg.CodigoComoBytes().Take(3));
     }
 
