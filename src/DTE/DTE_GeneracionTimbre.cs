@@ -290,15 +290,15 @@ namespace SolveTor.Timbre
             tagTSTED.InnerText = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
             tagDD.AppendChild(tagTSTED);
 
-            string xmlToSuccess = tagDD.OuterXml;
-            xmlToSuccess = xmlToSuccess.Replace("\n", "");
-            xmlToSuccess = xmlToSuccess.Replace("\r", "");
-            xmlToSuccess = xmlToSuccess.Replace(" xmlns=\"http://www.sii.cl/SiiDte\"", "");
+            string xmlDD = tagDD.OuterXml;
+            xmlDD = xmlDD.Replace("\n", "");
+            xmlDD = xmlDD.Replace("\r", "");
+            xmlDD = xmlDD.Replace(" xmlns=\"http://www.sii.cl/SiiDte\"", "");
 
-            XmlDocument xDocSuccess = new XmlDocument();
-            xDocSuccess.LoadXml(xmlToSuccess);
+            XmlDocument xDocDD = new XmlDocument();
+            xDocDD.LoadXml(xmlDD);
 
-            var success = ENCODING_ISO_8859_1.GetBytes(xDocSuccess.OuterXml);
+            var bytesDD = ENCODING_ISO_8859_1.GetBytes(xDocDD.OuterXml);
 
             string llaveRSA = xDocCAF.GetElementsByTagName("RSASK")[0].InnerText;
             byte[] privateKey = Encoding.UTF8.GetBytes(llaveRSA);
@@ -308,13 +308,13 @@ namespace SolveTor.Timbre
             using (StreamReader reader = new StreamReader(memStream))
             {
                 PemReader pemReader = new PemReader(reader);
-                var KeyParameters = pemReader.ReadObject() as Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair;
-                rsaParams = Org.BouncyCastle.Security.DotNetUtilities.ToRSAParameters(KeyParameters.Private as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters);
+                var keyPair = pemReader.ReadObject() as Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair;
+                rsaParams = Org.BouncyCastle.Security.DotNetUtilities.ToRSAParameters(keyPair.Private as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters);
             }
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             rsa.ImportParameters(rsaParams);
-            byte[] hash = rsa.SignData(success, new SHA1Managed());
-            string sig = Convert.ToBase64String(hash);
+            byte[] bytesFirma = rsa.SignData(bytesDD, new SHA1Managed());
+            string sig = Convert.ToBase64String(bytesFirma);
 
             XmlElement tagFRMT = xDocTimbre.CreateElement("FRMT");
 
