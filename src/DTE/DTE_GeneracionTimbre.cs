@@ -340,30 +340,21 @@ namespace SolveTor.Timbre
 
         private static byte[] ConvertToBytes(string str)
         {
-            byte[] Bytes = null;
-
-            Encoding encoding = Encoding.GetEncoding("iso-8859-1");
-            Bytes = encoding.GetBytes(str);
-
-            return (Bytes);
+            return ENCODING_ISO_8859_1.GetBytes(str);
         }
 
         private static string ConvertToString(byte[] bytes)
         {
-            Encoding encoding = Encoding.GetEncoding("iso-8859-1");
-
-            return (encoding.GetString(bytes));
+            return ENCODING_ISO_8859_1.GetString(bytes);
         }
 
 
         private static string GetPDF417FontCode(string ted, int columns, int level, bool truncated)
         {
-            string val = "";
             using (PDF417Barcode p417 = new PDF417Barcode())
             {
-                val = p417.FontEncoder(ted, level, columns, 5, truncated, PDF417Modes.Text, true);
+                return p417.FontEncoder(ted, level, columns, 5, truncated, PDF417Modes.Text, true);
             }
-            return val;
         }
 
         private static string GetPDF417Graphic(string ted, int columns, int level, bool truncated, FormatoPdf417 format, string tempPath)
