@@ -187,7 +187,7 @@ namespace SolveTor.Timbre
 		
 
 
-        public static System.Text.Encoding ENCODING_ISO_8859_1 = System.Text.Encoding.GetEncoding("ISO-8859-1");
+        public static Encoding ENCODING_ISO_8859_1 = Encoding.GetEncoding("ISO-8859-1");
 
 
 		/// <summary>
@@ -309,7 +309,7 @@ namespace SolveTor.Timbre
             {
                 PemReader pemReader = new PemReader(reader);
                 var keyPair = pemReader.ReadObject() as Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair;
-                rsaParams = Org.BouncyCastle.Security.DotNetUtilities.ToRSAParameters(keyPair.Private as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters);
+                rsaParams = DotNetUtilities.ToRSAParameters(keyPair.Private as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters);
             }
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             rsa.ImportParameters(rsaParams);
